@@ -2,13 +2,15 @@
 // Host loads the PovGuid stand-in and then the plugin as the loader does (component added, which
 // runs Awake; registered in Chainloader.PluginInfos; then Start), sets up a few prefabs and the
 // local player, and spawns creatures. Main takes a player level and prefab names, spawns each
-// near the player, and prints its health before and after and what one hit each way lands.
+// near the player, and prints its health before and after and what one hit each way lands; a
+// SECTION/KEY=VALUE between them changes a text setting for the creatures after it.
 using System;
 using System.Collections.Generic;
 using System.Globalization;
 using System.Reflection;
 using BepInEx;
 using BepInEx.Bootstrap;
+using BepInEx.Configuration;
 using PassiveTree;
 using UnityEngine;
 using Valheiman.Api;
@@ -104,24 +106,31 @@ internal static class Program
     {
         if (args.Length < 2 || !int.TryParse(args[0], out int level))
         {
-            Console.WriteLine("usage: example PLAYER_LEVEL PREFAB...");
+            Console.WriteLine("usage: example PLAYER_LEVEL PREFAB|SECTION/KEY=VALUE...");
             return 2;
         }
         Host.Load(level);
-        Chainloader.PluginInfos["calvetro.obviza"].Instance.Config.Bind("General", "Log health adjustments", false).Value = true;
+        ConfigFile config = Chainloader.PluginInfos["calvetro.obviza"].Instance.Config;
+        config.Bind("General", "Log health adjustments", false).Value = true;
         Player player = Player.m_localPlayer;
         for (int i = 1; i < args.Length; i++)
         {
-            if (ZNetScene.instance.GetPrefab(args[i]) is not { } prefab)
+            // SECTION/KEY=VALUE changes a text setting while the game runs, as an edit of the config would.
+            if (args[i].Split('=', 2) is [var name, var value] && name.Split('/') is [var section, var key])
             {
-                Console.WriteLine($"{args[i]}: not a prefab here");
-                continue;
+                if (config.TryGetEntry(section, key, out ConfigEntry<string> entry)) entry.Value = value;
+                else Console.WriteLine($"{name}: not a text setting");
             }
-            float vanilla = prefab.GetComponent<Character>().m_health;
-            Character creature = Host.Spawn(args[i], 10f);
-            Console.WriteLine(string.Create(CultureInfo.InvariantCulture, $"{args[i]}: health {vanilla:0.#} before, {creature.GetMaxHealth():0.#} after"));
-            Console.WriteLine(string.Create(CultureInfo.InvariantCulture, $"  the player hits it for 100: {Host.Hit(creature, player, 100f):0.#} lands, {creature.GetHealth():0.#}/{creature.GetMaxHealth():0.#} left"));
-            Console.WriteLine(string.Create(CultureInfo.InvariantCulture, $"  it hits the player for 20: {Host.Hit(player, creature, 20f):0.#} lands, {player.GetHealth():0.#}/{player.GetMaxHealth():0.#} left"));
+            else if (ZNetScene.instance.GetPrefab(args[i]) is not { } prefab)
+                Console.WriteLine($"{args[i]}: not a prefab here");
+            else
+            {
+                float vanilla = prefab.GetComponent<Character>().m_health;
+                Character creature = Host.Spawn(args[i], 10f);
+                Console.WriteLine(string.Create(CultureInfo.InvariantCulture, $"{args[i]}: health {vanilla:0.#} before, {creature.GetMaxHealth():0.#} after"));
+                Console.WriteLine(string.Create(CultureInfo.InvariantCulture, $"  the player hits it for 100: {Host.Hit(creature, player, 100f):0.#} lands, {creature.GetHealth():0.#}/{creature.GetMaxHealth():0.#} left"));
+                Console.WriteLine(string.Create(CultureInfo.InvariantCulture, $"  it hits the player for 20: {Host.Hit(player, creature, 20f):0.#} lands, {player.GetHealth():0.#}/{player.GetMaxHealth():0.#} left"));
+            }
         }
         return 0;
     }
