@@ -109,6 +109,7 @@ internal static class Program
             Console.WriteLine("usage: example PLAYER_LEVEL PREFAB|SECTION/KEY=VALUE...");
             return 2;
         }
+        CultureInfo.CurrentCulture = CultureInfo.InvariantCulture;
         Host.Load(level);
         ConfigFile config = Chainloader.PluginInfos["calvetro.obviza"].Instance.Config;
         config.Bind("General", "Log health adjustments", false).Value = true;
@@ -127,9 +128,9 @@ internal static class Program
             {
                 float vanilla = prefab.GetComponent<Character>().m_health;
                 Character creature = Host.Spawn(args[i], 10f);
-                Console.WriteLine(string.Create(CultureInfo.InvariantCulture, $"{args[i]}: health {vanilla:0.#} before, {creature.GetMaxHealth():0.#} after"));
-                Console.WriteLine(string.Create(CultureInfo.InvariantCulture, $"  the player hits it for 100: {Host.Hit(creature, player, 100f):0.#} lands, {creature.GetHealth():0.#}/{creature.GetMaxHealth():0.#} left"));
-                Console.WriteLine(string.Create(CultureInfo.InvariantCulture, $"  it hits the player for 20: {Host.Hit(player, creature, 20f):0.#} lands, {player.GetHealth():0.#}/{player.GetMaxHealth():0.#} left"));
+                Console.WriteLine($"{args[i]}: health {vanilla:0.#} before, {creature.GetMaxHealth():0.#} after");
+                Console.WriteLine($"  the player hits it for 100: {Host.Hit(creature, player, 100f):0.#} lands, {creature.GetHealth():0.#}/{creature.GetMaxHealth():0.#} left");
+                Console.WriteLine($"  it hits the player for 20: {Host.Hit(player, creature, 20f):0.#} lands, {player.GetHealth():0.#}/{player.GetMaxHealth():0.#} left");
             }
         }
         return 0;
