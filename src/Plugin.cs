@@ -277,9 +277,9 @@ internal sealed class Plugin : BaseUnityPlugin
     private int StrongestLevel(Vector3 position)
     {
         int best = 0;
-        float radius = this.radius.Value * this.radius.Value;
+        float radiusSquared = radius.Value * radius.Value;
         foreach (Player player in Player.GetAllPlayers())
-            if (player && !player.IsDead() && !player.IsTeleporting() && (player.transform.position - position).sqrMagnitude <= radius)
+            if (player && !player.IsDead() && !player.IsTeleporting() && (player.transform.position - position).sqrMagnitude <= radiusSquared)
                 best = Math.Max(best, LevelOf(player));
         return best;
     }
@@ -456,11 +456,11 @@ internal sealed class Plugin : BaseUnityPlugin
         // Level 0 means no player counted. An engaged creature changes only when a stronger player
         // than its reference comes near.
         if (level <= 0 || engaged && level <= reference) return;
-        float original = creature.GetMaxHealth();
-        bool wounded = creature.GetHealth() < original;
+        float maximum = creature.GetMaxHealth();
+        bool wounded = creature.GetHealth() < maximum;
         // Engaged or wounded creatures use the higher of the two levels and keep their current
         // maximum as a floor; otherwise they follow the current level, up or down.
-        instance.Scale(creature, zdo, engaged || wounded ? Math.Max(level, reference) : level, engaged || wounded ? original : 0f);
+        instance.Scale(creature, zdo, engaged || wounded ? Math.Max(level, reference) : level, engaged || wounded ? maximum : 0f);
         // Reference stays 0 when Scale found the creature ineligible, so it does not become
         // engaged.
         if (zdo.GetInt(ReferenceLevel) > 0) zdo.Set(Engaged, true);
