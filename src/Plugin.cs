@@ -113,7 +113,7 @@ internal sealed class Plugin : BaseUnityPlugin
         string[] names = { "Fodder", "Ordinary", "Elite", "Giant" };
         float[] defaultShortest = { 5f, 15f, 45f, 90f }, defaultLongest = { 15f, 30f, 90f, 180f };
         // Four passes, one per Class value, in enum order.
-        for (int i = 0; i < 4; i++)
+        for (int i = 0; i < names.Length; i++)
         {
             shortest[i] = Bind("Fight time", names[i] + " shortest seconds", defaultShortest[i],
                 "Seconds the lightest " + names[i].ToLowerInvariant() + " creature of a biome should last.", new AcceptableValueRange<float>(1f, 600f));
@@ -157,7 +157,7 @@ internal sealed class Plugin : BaseUnityPlugin
     /// </summary>
     private void Start()
     {
-        if (BepInEx.Bootstrap.Chainloader.PluginInfos.TryGetValue(PovGuid, out PluginInfo info) &&
+        if (Chainloader.PluginInfos.TryGetValue(PovGuid, out PluginInfo info) &&
             info.Instance.Config.TryGetEntry("7. Enemy difficulty", "Preset enemy health multiplier", out ConfigEntry<float> entry))
             presetHealth = entry;
         else
